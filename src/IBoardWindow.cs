@@ -1,6 +1,6 @@
-using Cvte.Paint.Framework;
-using Cvte.Paint.Inks;
-using Cvte.Paint.Shell;
+using Sytazo.Paint.Framework;
+using Sytazo.Paint.Inks;
+using Sytazo.Paint.Shell;
 using System;
 using System.Windows;
 using System.Windows.Interop;

@@ -1,7 +1,7 @@
 using BoardService.Blackboard;
 using BoardService.Desktop;
-using Cvte.Paint.Framework;
-using Cvte.Paint.Inks.HighPrecision.Erasing;
+using Sytazo.Paint.Framework;
+using Sytazo.Paint.Inks.HighPrecision.Erasing;
 using Cvte.Mcu;
 using dotnetCampus.Cli;
 using Newtonsoft.Json;
@@ -241,6 +241,7 @@ namespace BoardService
                 if (config.PenThickness is { } penThickness) originConfig.PenThickness = penThickness;
                 if (config.PenColor is { } penColor) originConfig.PenColor = penColor;
                 if (config.Background is { } background) originConfig.Background = background;
+                if (config.BackgroundImage is { } backgroundImage) originConfig.BackgroundImage = backgroundImage;
                 if (config.UseInkRecognization is { } useInkRecognization) originConfig.UseInkRecognization = useInkRecognization;
                 if (config.TopMost is { } topMost) originConfig.TopMost = topMost;
             }
