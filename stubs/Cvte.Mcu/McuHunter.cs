@@ -4,14 +4,14 @@ namespace Cvte.Mcu
 {
     public class McuDevice
     {
-        public int Vid { get; init; }
-        public int Pid { get; init; }
+        public int Vid { get; }
+        public int Pid { get; }
     }
 
     public static class McuHunter
     {
-        public static McuDevice? DetectedMcu { get; private set; }
+        public static McuDevice? DetectedMcu => null;
 
-        public static bool FindMcu() => DetectedMcu is not null;
+        public static bool FindMcu() => false;
     }
 }
