@@ -58,7 +58,7 @@ namespace BoardService
                 {
                     return;
                 }
-                var currentLogDir = Path.Combine(LogFileDirBase, String.Format("{0:yyyyMMdd_hhmmss},{1}", DateTime.Now, Process.GetCurrentProcess().Id));
+                var currentLogDir = Path.Combine(LogFileDirBase, String.Format("{0:yyyyMMdd_HHmmss},{1}", DateTime.Now, Process.GetCurrentProcess().Id));
                 Directory.CreateDirectory(currentLogDir);
                 _logger = new Walterlv.Logging.Markdown.MarkdownLogger(new FileInfo(Path.Combine(currentLogDir, "Info.md")), new FileInfo(Path.Combine(currentLogDir, "Error.md")), "\n");
                 CleanOldLog();
@@ -105,7 +105,7 @@ namespace BoardService
                     try
                     {
                         var info = new DirectoryInfo(file);
-                        if (DateTime.TryParseExact(info.Name.Split(',')[0], "yyyyMMdd_hhmmss", System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.None, out var time) && (
+                        if (DateTime.TryParseExact(info.Name.Split(',')[0], "yyyyMMdd_HHmmss", System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.None, out var time) && (
                             now - time >= TimeSpan.FromDays(7)
                         ))
                         {

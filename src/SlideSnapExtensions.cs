@@ -142,17 +142,17 @@ namespace BoardService
         {
             // 加载完画布以后，BVT 会一次 UpdateLayout，此时虽然有了一个尺寸，但并不准确（页面实际大小是 INIT_WIDTH x INIT_HEIGTH，但它给出的值是总画板大小）
             //  因此此处强制转化，修正大小
-            int width = (int)slide.ActualWidth;
-            // Before the slide is first laid out its ActualWidth is 0, so the declared Width is
-            // used instead.
+            int width = (int)slide.Width;
+            // A slide with no page size set has a Width of NaN, which converts to 0, so its laid-out
+            // ActualWidth is used instead.
             if (width == 0)
             {
-                width = (int)slide.Width;
+                width = (int)slide.ActualWidth;
             }
-            int height = (int)slide.ActualHeight;
+            int height = (int)slide.Height;
             if (height == 0)
             {
-                height = (int)slide.Height;
+                height = (int)slide.ActualHeight;
             }
 
             // The measure and arrange must finish before the elements update, so their outlines

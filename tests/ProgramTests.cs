@@ -84,8 +84,8 @@ namespace BoardService.Tests
         public async Task CleanOldLogDeletesLogsOfAWeekAgoAndKeepsNewOnes()
         {
             var logDirBase = ProgramMembers.NewFolder();
-            var old = Path.Combine(logDirBase, string.Format("{0:yyyyMMdd_hhmmss},1", DateTime.Now.AddDays(-8)));
-            var current = Path.Combine(logDirBase, string.Format("{0:yyyyMMdd_hhmmss},2", DateTime.Now));
+            var old = Path.Combine(logDirBase, string.Format("{0:yyyyMMdd_HHmmss},1", DateTime.Now.AddDays(-8)));
+            var current = Path.Combine(logDirBase, string.Format("{0:yyyyMMdd_HHmmss},2", DateTime.Now));
             Directory.CreateDirectory(old);
             Directory.CreateDirectory(current);
             ProgramMembers.Field("LogFileDirBase").SetValue(null, logDirBase);
