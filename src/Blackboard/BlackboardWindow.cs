@@ -141,8 +141,7 @@ namespace BoardService.Blackboard
 
         public void SetBackground(string color)
         {
-            var convertFromString = BrushCreator.GetOrCreate(color);
-            Background = convertFromString;
+            Background = BrushCreator.GetOrCreate(color);
         }
 
         public void SetBackgroundImage(string backgroundImage)
@@ -160,10 +159,9 @@ namespace BoardService.Blackboard
             var slides = InkBoard.Slides;
             for (int i = 0; i < slides.Count; i++)
             {
-                var s = slides[i];
                 // Each slide is saved as "<index>.png" in the given folder. The name always ends
                 // in .png, so the format is always PNG.
-                s.TakeSlide(Path.Combine(path, $"{i}.png"), InkBoard.SlideSize);
+                slides[i].TakeSlide(Path.Combine(path, $"{i}.png"), InkBoard.SlideSize);
             }
         }
 
@@ -213,14 +211,14 @@ namespace BoardService.Blackboard
                 UpdateWindowPosition();
             }
             // Switching to independent location is done only once, even if Loaded fires again.
-            if (_flag == false)
+            if (_switchedToIndependentLocation == false)
             {
                 InkBoard.SwitchToIndependentLocation();
-                _flag = true;
+                _switchedToIndependentLocation = true;
             }
         }
 
-        bool _flag = false;
+        bool _switchedToIndependentLocation = false;
 
         /// <summary>
         /// Unlike the desktop window, this window has no "transparency" mode, so that mode returns

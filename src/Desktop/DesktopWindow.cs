@@ -26,7 +26,7 @@ namespace BoardService.Desktop
             Handle = new WindowInteropHelper(this).EnsureHandle();
             // Erasers created by gestures must also erase text elements, the same as the explicit
             // eraser mode.
-            _ = InkBoard.GetSettings<EraserGestureSettings>()!.OnCreateEraserMode = () => new EraserModeWithTextElementErasing();
+            InkBoard.GetSettings<EraserGestureSettings>()!.OnCreateEraserMode = () => new EraserModeWithTextElementErasing();
         }
 
         public string ID { get; }
