@@ -41,8 +41,7 @@ namespace BoardService
                 size = new Size(1280, 720);
             }
             var pageRect = new Rect(default, new Point(slide.Width, slide.Height));
-            var pageContentRect = slide.Elements.Select(temp => temp.Outline.GetExternalBounds(true)).UnionRect();
-            var trimSize = size;
+            var pageContentRect = slide.Elements.Select(element => element.Outline.GetExternalBounds(true)).UnionRect();
             var innerPageRect = pageRect;
             innerPageRect.Inflate(new Size(5, 5));
             // Content within 5 units of the page edge, or no content at all, is framed by the page
@@ -72,11 +71,11 @@ namespace BoardService
             // ReSharper disable PossibleNullReferenceException
             // ReSharper disable AssignNullToNotNullAttribute
             // ReSharper disable InlineOutVariableDeclaration
-            var nninkCanvas = (UIElement)slide.GetProperty("Canvas");
+            var inkCanvas = (UIElement)slide.GetProperty("Canvas");
 
             // Absolute viewbox units make the brush show exactly the frame rectangle of the
             // canvas, scaled to fill the output size.
-            var brush = new VisualBrush(nninkCanvas)
+            var brush = new VisualBrush(inkCanvas)
             {
                 Viewbox = pageContentRect,
                 ViewboxUnits = BrushMappingMode.Absolute,
@@ -86,15 +85,15 @@ namespace BoardService
                 Child = new Rectangle
                 {
                     Fill = brush,
-                    Width = trimSize.Width,
-                    Height = trimSize.Height,
+                    Width = size.Width,
+                    Height = size.Height,
                 },
                 Background = new SolidColorBrush(Colors.Black),
             };
             // The border is never placed in a window, so it must be arranged by hand before
             // rendering or it has no layout.
-            border.Arrange(new Rect(trimSize));
-            var renderBitmap = new RenderTargetBitmap((int)trimSize.Width, (int)trimSize.Height, 96, 96, PixelFormats.Pbgra32);
+            border.Arrange(new Rect(size));
+            var renderBitmap = new RenderTargetBitmap((int)size.Width, (int)size.Height, 96, 96, PixelFormats.Pbgra32);
             renderBitmap.Render(border);
             renderBitmap.SaveToFile(format, path, true);
 
