@@ -148,7 +148,7 @@ namespace BoardService
                         var boardWindow = GetBoardWindow(boardID);
                         if (funcName == "exit")
                         {
-                            handler = (request, response) => Exit(request, response);
+                            handler = Exit;
                         }
                         else if (funcName == "setinitconfig" && !string.IsNullOrEmpty(boardID))
                         {
@@ -288,8 +288,7 @@ namespace BoardService
 
         static async Task<bool> ShowBoardWindow(HttpListenerRequest request, HttpListenerResponse response, string boardID)
         {
-            var reader = new StreamReader(request.InputStream);
-            try
+            using (var reader = new StreamReader(request.InputStream))
             {
                 var body = await reader.ReadToEndAsync();
                 var jsonObj = JsonConvert.DeserializeObject<ShowWindowParamJsonObj>(body);
@@ -325,10 +324,6 @@ namespace BoardService
                 }
                 response.StatusCode = 400;
                 return true;
-            }
-            finally
-            {
-                reader?.Dispose();
             }
         }
 
